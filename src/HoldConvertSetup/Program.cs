@@ -1,9 +1,13 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Win32;
 using TelravoUpdates;
 
 namespace HoldConvertSetup;
@@ -113,5 +117,293 @@ internal static class PayloadFooter
                 return (footer, start);
         }
         throw new IOException("Payload installer tidak valid.");
+    }
+}
+
+internal record InstallRecord(string Product, string Root, string[] Files, bool TestMode);
+
+internal static class Program
+{
+    private static readonly byte[] Magic = "HOLDCONVERTPKG01"u8.ToArray();
+
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        try
+        {
+            if (args.Contains("--self-test-footer"))
+            {
+                PayloadFooter.SelfTest(Magic);
+                return 0;
+            }
+            if (args.Contains("--apply-update"))
+            {
+                TelravoUpdates.UpdateInstaller.Apply(args.Last());
+                return 0;
+            }
+            if (args.Contains("--uninstall") || string.Equals(Path.GetFileName(Environment.ProcessPath), "Uninstall.exe", StringComparison.OrdinalIgnoreCase))
+            {
+                // Uninstall runs from inside the install folder, so the folder is taken from the
+                // executable location rather than an argument.
+                var root = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+                if (!args.Contains("--quiet") && MessageBox.Show("Hapus aplikasi Telravo? Dokumen hasil, pengaturan, dan riwayat tetap disimpan.", "Telravo", MessageBoxButtons.YesNo) != DialogResult.Yes)
+                {
+                    return 0;
+                }
+                Uninstall(root);
+                return 0;
+            }
+            if (args.Contains("--extract-only"))
+            {
+                Install(args.Last(), true, _ => { });
+                return 0;
+            }
+            Application.Run(new SetupWindow());
+            return 0;
+        }
+        catch (Exception exception)
+        {
+            if (args.Contains("--apply-update"))
+            {
+                return 1;
+            }
+            if (args.Contains("--extract-only"))
+            {
+                File.WriteAllText(Path.Combine(Path.GetTempPath(), "HoldConvert-setup-error.txt"), exception.ToString());
+            }
+            else
+            {
+                MessageBox.Show(exception.Message, "Telravo Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            return 1;
+        }
+    }
+
+    public static void Install(string destination, bool testMode, Action<(int percent, string status)> progress)
+    {
+        var root = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar);
+        // A drive root or the profile folder would mix app files with unrelated data, and
+        // uninstall deletes by recorded paths inside this root.
+        if (root == Path.GetPathRoot(root) || root.Equals(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), StringComparison.OrdinalIgnoreCase))
+        {
+            throw new IOException("Pilih folder khusus untuk aplikasi.");
+        }
+        // Checks every existing ancestor, not just the target, because a junction anywhere above
+        // would move the real write location.
+        for (var current = new DirectoryInfo(root); current is not null; current = current.Parent)
+        {
+            if (current.Exists && current.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            {
+                throw new IOException("Folder instalasi tidak boleh memakai junction/symlink.");
+            }
+        }
+        var record = Path.Combine(root, ".holdconvert-install.json");
+        // A non-empty folder is accepted only when it carries this product's record naming the
+        // same root, so reinstalling over a copied or moved install is refused.
+        if (Directory.Exists(root) && Directory.EnumerateFileSystemEntries(root).Any())
+        {
+            if (!File.Exists(record))
+            {
+                throw new IOException("Folder tujuan tidak kosong dan bukan instalasi Telravo. Pilih folder baru.");
+            }
+            var current = JsonSerializer.Deserialize<InstallRecord>(File.ReadAllText(record));
+            if (current?.Product != "HoldConvert" || !current.Root.Equals(root, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new IOException("Penanda instalasi tidak valid.");
+            }
+        }
+        foreach (var name in new[] { "Telravo", "HoldConvert" })
+        foreach (var running in Process.GetProcessesByName(name))
+        {
+            // Processes owned by other users or elevated throw Win32Exception on MainModule; those
+            // are skipped rather than blocking the install.
+            using (running)
+            try
+            {
+                // Only processes running from inside this root block the install; same-named
+                // programs elsewhere are ignored.
+                if (running.MainModule?.FileName is { } path && path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Tutup Telravo dari tray sebelum memperbarui instalasi.");
+            }
+            catch (Win32Exception) { }
+        }
+        using var executable = File.OpenRead(Environment.ProcessPath!);
+        var (metadata, end) = PayloadFooter.Read(executable, Magic);
+        // Footer metadata layout as read here: bytes 16–23 hold the payload length, bytes 24–55
+        // its SHA-256.
+        var payloadLength = BitConverter.ToInt64(metadata, 16);
+        // The payload sits immediately before the footer, so its start is the footer start minus
+        // its length; e.g. end 5,000,000 and length 4,800,000 give start 200,000.
+        var outerStart = end - payloadLength;
+        if (outerStart < 0 || payloadLength <= 0) throw new IOException("Ukuran payload tidak valid.");
+        progress((0, "Memeriksa integritas paket…"));
+        using var outer = new SliceStream(executable, outerStart, payloadLength);
+        // The hash covers every payload byte, so the stream ends at the slice end and must be
+        // rewound before the zip reader can seek its central directory.
+        if (!SHA256.HashData(outer).SequenceEqual(metadata.AsSpan(24, 32))) throw new IOException("Checksum paket tidak cocok.");
+        outer.Position = 0;
+        using var archive = new ZipArchive(outer, ZipArchiveMode.Read, true);
+        Directory.CreateDirectory(root);
+        var total = archive.Entries.Sum(e => e.Length);
+        var done = 0L;
+        var tracked = new List<string>();
+        var files = archive.Entries.Where(e => e.Name.Length > 0).Select(e => e.FullName.Replace('/', Path.DirectorySeparatorChar)).ToArray();
+        foreach (var file in files)
+        {
+            var expected = Path.GetFullPath(Path.Combine(root, file));
+            // All entry paths are validated before anything is written, so a package with one
+            // escaping path leaves no partial install behind; the same check repeats during
+            // extraction as a second guard.
+            if (!expected.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Path paket keluar dari folder aplikasi.");
+        }
+        // The record is written before extraction with every listed file, so an interrupted
+        // install still leaves a marker that lets a retry into this non-empty folder and lets
+        // uninstall find what may exist.
+        File.WriteAllText(record, JsonSerializer.Serialize(new InstallRecord("HoldConvert", root, files, testMode)));
+        var last = -1;
+        foreach (var entry in archive.Entries)
+        {
+            var relative = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
+            var output = Path.GetFullPath(Path.Combine(root, relative));
+            if (!output.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Path paket keluar dari folder aplikasi.");
+            if (entry.Name.Length == 0)
+            {
+                Directory.CreateDirectory(output);
+                continue;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+            // Walks from the file's folder up to the root itself; a reparse point created inside
+            // the install tree by an earlier entry or process would otherwise redirect writes
+            // outside it.
+            for (var current = new DirectoryInfo(Path.GetDirectoryName(output)!); current != null && current.FullName.Length >= root.Length; current = current.Parent!)
+                if (current.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("Folder instalasi tidak boleh memakai junction/symlink.");
+            using (var source = entry.Open())
+            using (var target = File.Create(output)) source.CopyTo(target);
+            tracked.Add(relative);
+            done += entry.Length;
+            // Progress is by uncompressed bytes; Math.Max avoids dividing by zero when every entry
+            // is empty, and the callback fires only when the whole percent changes.
+            var percent = (int)(100 * done / Math.Max(1, total));
+            if (percent != last) { progress((percent, "Memasang " + entry.Name)); last = percent; }
+        }
+        foreach (var optionalInstallMarker in new[] {".telravo-online.json", ".engine-base-ready", ".engine-office-ready", ".engine-helper-ready"})
+            if (File.Exists(Path.Combine(root, optionalInstallMarker))) tracked.Add(optionalInstallMarker);
+        // The online marker is recorded above before being deleted here, so uninstall still lists
+        // it if the installed app recreates it later.
+        File.Delete(Path.Combine(root, ".telravo-online.json"));
+        // Rewritten with only files actually extracted plus the markers found, replacing the
+        // provisional full list.
+        File.WriteAllText(record, JsonSerializer.Serialize(new InstallRecord("HoldConvert", root, tracked.ToArray(), testMode)));
+        // Test mode stops after extraction, so it touches no registry, shortcut or app settings.
+        if (testMode) return;
+        using (var uninstall = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\HoldConvert")!)
+        {
+            uninstall.SetValue("DisplayName", "Telravo");
+            uninstall.SetValue("DisplayVersion", "1.4.1");
+            uninstall.SetValue("Publisher", "Telravo");
+            uninstall.SetValue("InstallLocation", root);
+            uninstall.SetValue("DisplayIcon", Path.Combine(root, "Telravo.exe"));
+            // The path is quoted because the install root may contain spaces.
+            uninstall.SetValue("UninstallString", "\"" + Path.Combine(root, "Uninstall.exe") + "\" --uninstall");
+            uninstall.SetValue("NoModify", 1);
+            uninstall.SetValue("NoRepair", 1);
+        }
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+        dynamic shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Telravo.lnk"));
+        shortcut.TargetPath = Path.Combine(root, "Telravo.exe");
+        shortcut.WorkingDirectory = root;
+        shortcut.Save();
+        // Each option is run one at a time and waited on so the settings are applied before setup
+        // reports completion.
+        foreach (var command in new[] { "--enable-startup", "--enable-context", "--hide-drop" })
+        {
+            var startInfo = new ProcessStartInfo(Path.Combine(root, "Telravo.exe")) { UseShellExecute = false, CreateNoWindow = true };
+            startInfo.ArgumentList.Add(command);
+            using var process = Process.Start(startInfo);
+            process?.WaitForExit();
+        }
+    }
+
+    private static void Uninstall(string root)
+    {
+        foreach (var name in new[] { "Telravo", "HoldConvert" })
+        foreach (var running in Process.GetProcessesByName(name))
+        {
+            using (running)
+            try
+            {
+                if (running.MainModule?.FileName is { } path && path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Tutup Telravo melalui ikon tray → Keluar, lalu jalankan uninstall kembali.");
+            }
+            catch (Win32Exception) { }
+        }
+        var record = Path.Combine(root, ".holdconvert-install.json");
+        var metadata = JsonSerializer.Deserialize<InstallRecord>(File.ReadAllText(record)) ?? throw new IOException("Penanda instalasi tidak ditemukan.");
+        if (metadata.Product != "HoldConvert" || !metadata.Root.Equals(root, StringComparison.OrdinalIgnoreCase)) throw new IOException("Folder instalasi tidak valid.");
+        // The script and manifest are copied to a unique temp folder so they survive deletion of
+        // the install folder.
+        var work = Path.Combine(Path.GetTempPath(), "HoldConvert-uninstall-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(work);
+        var script = Path.Combine(work, "Uninstall.ps1");
+        var manifest = Path.Combine(work, "manifest.json");
+        using (var source = typeof(Program).Assembly.GetManifestResourceStream("Uninstall.ps1")!)
+        using (var file = File.Create(script)) source.CopyTo(file);
+        File.Copy(record, manifest);
+        var startInfo = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
+        // Dropping PSModulePath keeps the child PowerShell from loading modules through paths
+        // inherited from this process.
+        startInfo.Environment.Remove("PSModulePath");
+        // The parent id is passed so the script can wait for this process to exit before deleting
+        // its executable.
+        foreach (var argument in new[] { "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", script, "-Manifest", manifest, "-ParentPid", Environment.ProcessId.ToString() }) startInfo.ArgumentList.Add(argument);
+        Process.Start(startInfo);
+    }
+}
+
+internal sealed class SetupWindow : Form
+{
+    private readonly TextBox destination = new() { Left = 24, Top = 108, Width = 452 };
+    private readonly ProgressBar progress = new() { Left = 24, Top = 185, Width = 452, Height = 16 };
+    private readonly Label status = new() { Left = 24, Top = 211, Width = 452, Height = 42, Text = "Python, OCR, dan mesin Office sudah termasuk dalam paket." };
+    private readonly Button install = new() { Left = 24, Top = 268, Width = 452, Height = 40, Text = "Pasang Telravo" };
+    private bool working;
+    private bool finished;
+
+    public SetupWindow()
+    {
+        Text = "Telravo Setup";
+        ClientSize = new(500, 330);
+        StartPosition = FormStartPosition.CenterScreen;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        Font = new("Segoe UI", 10);
+        using (var icon = typeof(Program).Assembly.GetManifestResourceStream("Telravo.icon")!)
+        using (var sized = new Icon(icon, new Size(64, 64))) Icon = (Icon)sized.Clone();
+        var logo = new PictureBox { Left = 24, Top = 21, Width = 40, Height = 40, SizeMode = PictureBoxSizeMode.Zoom, Image = Icon.ToBitmap() };
+        Controls.Add(logo); Disposed += (_, _) => logo.Image?.Dispose();
+        Controls.Add(new Label { Left = 76, Top = 22, Width = 400, Height = 38, Text = "Pasang Telravo", Font = new("Segoe UI", 19, FontStyle.Bold) });
+        Controls.Add(new Label { Left = 24, Top = 77, Width = 452, Height = 26, Text = "Folder aplikasi · tidak memerlukan administrator" });
+        destination.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Telravo");
+        Controls.AddRange(new Control[] { destination, progress, status, install });
+        // Closing is blocked while installing, so the window cannot vanish while the background
+        // task still posts progress to it.
+        FormClosing += (_, e) => { if (working) e.Cancel = true; };
+        install.Click += async (_, _) =>
+        {
+            if (finished) { Close(); return; }
+            working = true; install.Enabled = destination.Enabled = false;
+            try
+            {
+                var folder = destination.Text;
+                // Progress arrives on a worker thread and is marshalled to the UI with
+                // BeginInvoke; the folder text is read before Task.Run because controls must not
+                // be touched off the UI thread.
+                await Task.Run(() => Program.Install(folder, false, update => BeginInvoke(() => { progress.Value = Math.Clamp(update.percent, 0, 100); status.Text = update.status; })));
+                status.Text = "Selesai. Buka Telravo dari Start Menu atau ikon tray.";
+                install.Text = "Selesai";
+                finished = true;
+            }
+            catch (Exception exception) { status.Text = exception.Message; install.Text = "Coba lagi"; }
+            finally { working = false; install.Enabled = true; destination.Enabled = !finished; }
+        };
     }
 }
