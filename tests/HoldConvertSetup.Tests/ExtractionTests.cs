@@ -4,7 +4,7 @@ namespace HoldConvertSetup.Tests;
 
 public sealed class ExtractionTests : IDisposable
 {
-    private static readonly byte[] Package = SetupHost.Payload(("Telravo.exe", "app"), ("engine/ocr.py", "ocr"), ("empty/", ""));
+    internal static readonly byte[] Package = SetupHost.Payload(("Telravo.exe", "app"), ("engine/ocr.py", "ocr"), ("empty/", ""));
     private readonly string parent = SetupHost.NewFolder();
 
     public void Dispose() => Directory.Delete(parent, true);
