@@ -47,11 +47,6 @@ public sealed class UninstallTests : IDisposable
         File.Copy(record, manifest);
         using var exited = Process.Start(new ProcessStartInfo("dotnet", "--version") { RedirectStandardOutput = true })!;
         exited.WaitForExit();
-        var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardError = true };
-        foreach (var argument in new[] { "pwsh", "-NoProfile", "-File", script, "-Manifest", manifest, "-ParentPid", exited.Id.ToString() }) startInfo.ArgumentList.Add(argument);
-        using var process = Process.Start(startInfo)!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, error);
+        return SetupHost.Run("dotnet", "pwsh", "-NoProfile", "-File", script, "-Manifest", manifest, "-ParentPid", exited.Id.ToString());
     }
 }
