@@ -29,13 +29,14 @@ public sealed class UpdateTests : IDisposable
     {
         var oldDll = File.ReadAllBytes(Path.Combine(app, "Telravo.dll"));
         var request = WriteRequest("2.0.0", SigningKey);
+        var requestRoot = Path.GetDirectoryName(request)!;
         UpdateInstaller.Apply(request);
         foreach (var (path, content) in NewFiles) Assert.Equal(content, File.ReadAllText(Path.Combine(app, path)));
-        var backup = Path.Combine(Path.GetDirectoryName(request)!, "backup");
+        var backup = Path.Combine(requestRoot, "backup");
         Assert.Equal(("old exe", "old formats"), (File.ReadAllText(Path.Combine(backup, "Telravo.exe")), File.ReadAllText(Path.Combine(backup, "formats.json"))));
         Assert.Equal(oldDll, File.ReadAllBytes(Path.Combine(backup, "Telravo.dll")));
         Assert.False(File.Exists(Path.Combine(app, ".telravo-update.lock")));
-        Assert.Equal("{\"Ok\":true,\"Version\":\"2.0.0\"}", File.ReadAllText(Path.Combine(Path.GetDirectoryName(request)!, "result.json")));
+        Assert.Equal("{\"Ok\":true,\"Version\":\"2.0.0\"}", File.ReadAllText(Path.Combine(requestRoot, "result.json")));
     }
 
     [Fact]
@@ -130,10 +131,12 @@ public sealed class UpdateTests : IDisposable
         return Path.Combine(requestRoot, "request.json");
     }
 
-    private static (byte[] Zip, UpdateFile[] Files) Package(params (string Path, string Content)[] files) =>
-        (SetupHost.Payload(files), files.Select(f => new UpdateFile(f.Path, Encoding.UTF8.GetByteCount(f.Content), Hash(f.Content))).ToArray());
+    private static (byte[] Zip, UpdateFile[] Files) Package(params (string Path, string Content)[] files) => (SetupHost.Payload(files), Listed(files));
 
-    private static string Files(params (string Path, string Content)[] files) => FilesJson(Package(files).Files).ToJsonString();
+    private static UpdateFile[] Listed((string Path, string Content)[] files) =>
+        [.. files.Select(f => new UpdateFile(f.Path, Encoding.UTF8.GetByteCount(f.Content), Hash(f.Content)))];
+
+    private static string Files(params (string Path, string Content)[] files) => FilesJson(Listed(files)).ToJsonString();
 
     private static JsonArray FilesJson(UpdateFile[] files) =>
         new([.. files.Select(f => new JsonObject { ["path"] = f.Path, ["bytes"] = f.Bytes, ["sha256"] = f.Sha256 })]);
