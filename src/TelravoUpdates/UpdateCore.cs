@@ -137,7 +137,7 @@ public static class UpdateInstaller
     {
         string requestRoot = Path.GetDirectoryName(Path.GetFullPath(requestPath))!;
         string? destination = null;
-        bool restart = true;
+        bool restart = true, destinationChecked = false;
         int parentPid = 0;
         try
         {
@@ -150,6 +150,7 @@ public static class UpdateInstaller
             if (destination == Path.GetPathRoot(destination) || destination.Equals(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), StringComparison.OrdinalIgnoreCase)
                 || !File.Exists(Path.Combine(destination, "Telravo.exe")) || !File.Exists(Path.Combine(destination, "Telravo.dll")))
                 throw new IOException("Folder instalasi Telravo tidak valid.");
+            destinationChecked = true;
             var manifest = UpdateCore.Parse(File.ReadAllBytes(Path.Combine(requestRoot, "manifest.json")));
             string archive = Path.Combine(requestRoot, "update.zip"), staging = Path.Combine(requestRoot, "verified");
             // Extraction and verification happen before any version check or wait on the app, so a
@@ -226,16 +227,19 @@ public static class UpdateInstaller
         {
             // result.json is written on failure as well, so the requester always gets an outcome.
             File.WriteAllText(Path.Combine(requestRoot, "result.json"), JsonSerializer.Serialize(new { Ok = false, exception.Message }));
-            if (restart && destination is not null)
+            if (restart && destinationChecked)
                 try
                 {
-                    // On failure the installer still waits for the old app to exit, then restarts
-                    // it. Errors from the restart are ignored so the original exception is the one
+                    // On failure in a checked folder the installer still waits for the old app to
+                    // exit, then restarts it unless it or another copy from the folder still runs.
+                    // Errors from the restart are ignored so the original exception is the one
                     // rethrown.
+                    bool closed = true;
                     if (parentPid > 0)
-                        try { using var app = Process.GetProcessById(parentPid); app.WaitForExit(60_000); }
+                        try { using var app = Process.GetProcessById(parentPid); closed = app.WaitForExit(60_000); }
                         catch (ArgumentException) { }
-                    Start(destination);
+                    if (closed && !Process.GetProcessesByName("Telravo").Any(process => { using (process) return string.Equals(process.MainModule?.FileName, Path.Combine(destination!, "Telravo.exe"), StringComparison.OrdinalIgnoreCase); }))
+                        Start(destination!);
                 }
                 catch { }
             throw;

@@ -58,6 +58,20 @@ public sealed class UpdateTests : IDisposable
         }
     }
 
+    [Fact]
+    public void ApplyStartsNoAppFromRejectedFolder()
+    {
+        // Telravo.exe without Telravo.dll fails the folder check; the restart on failure must not run it.
+        var rejected = Directory.CreateDirectory(Path.Combine(folder, "rejected")).FullName;
+        var exe = Path.Combine(rejected, "Telravo.exe");
+        File.WriteAllText(exe, "#!/bin/sh\ntouch started\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var request = Path.Combine(folder, "request.json");
+        File.WriteAllText(request, JsonSerializer.Serialize(new { destination = rejected, parentPid = 0 }));
+        Assert.Equal("Folder instalasi Telravo tidak valid.", Assert.Throws<IOException>(() => UpdateInstaller.Apply(request)).Message);
+        Assert.False(SpinWait.SpinUntil(() => File.Exists(Path.Combine(rejected, "started")), 2000));
+    }
+
     private const string Source = "Sumber paket pembaruan tidak diizinkan.", Content = "Isi manifest pembaruan tidak valid.";
 
     public static TheoryData<string, string, string> BrokenManifests => new()
