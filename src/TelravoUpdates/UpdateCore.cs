@@ -177,10 +177,7 @@ public static class UpdateInstaller
             // DeleteOnClose removes the lock when this scope ends.
             using var installerLock = new FileStream(Path.Combine(destination, ".telravo-update.lock"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
             // Any other running copy from this folder also stops the update.
-            foreach (var process in Process.GetProcessesByName("Telravo"))
-                using (process)
-                    if (string.Equals(process.MainModule?.FileName, Path.Combine(destination, "Telravo.exe"), StringComparison.OrdinalIgnoreCase))
-                        throw new IOException("Telravo masih berjalan.");
+            if (RunningFrom(destination)) throw new IOException("Telravo masih berjalan.");
             string backup = Path.Combine(requestRoot, "backup");
             var replaced = new List<(string Target, string Backup, bool HadTarget)>();
             try
@@ -231,19 +228,19 @@ public static class UpdateInstaller
                 try
                 {
                     // On failure in a checked folder the installer still waits for the old app to
-                    // exit, then restarts it unless it or another copy from the folder still runs.
-                    // Errors from the restart are ignored so the original exception is the one
-                    // rethrown.
-                    bool closed = true;
+                    // exit, then restarts it unless the old app or another copy from the folder
+                    // still runs. Errors from the restart are ignored so the original exception is
+                    // the one rethrown.
                     if (parentPid > 0)
-                        try { using var app = Process.GetProcessById(parentPid); closed = app.WaitForExit(60_000); }
+                        try { using var app = Process.GetProcessById(parentPid); app.WaitForExit(60_000); }
                         catch (ArgumentException) { }
-                    if (closed && !Process.GetProcessesByName("Telravo").Any(process => { using (process) return string.Equals(process.MainModule?.FileName, Path.Combine(destination!, "Telravo.exe"), StringComparison.OrdinalIgnoreCase); }))
-                        Start(destination!);
+                    if (!RunningFrom(destination!)) Start(destination!);
                 }
                 catch { }
             throw;
         }
     }
+    private static bool RunningFrom(string root) =>
+        Process.GetProcessesByName("Telravo").Any(process => { using (process) return string.Equals(process.MainModule?.FileName, Path.Combine(root, "Telravo.exe"), StringComparison.OrdinalIgnoreCase); });
     private static void Start(string root) => Process.Start(new ProcessStartInfo(Path.Combine(root, "Telravo.exe")) { ArgumentList = { "--background" }, WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
 }
