@@ -17,7 +17,7 @@ internal static class PayloadFooter
     /// </summary>
     public static void SelfTest(byte[] magic)
     {
-        foreach (bool legacy in new[] { false, true })
+        foreach (bool signed in new[] { false, true })
         foreach (int alignment in Enumerable.Range(0, 8))
         {
             using var image = new MemoryStream();
@@ -36,7 +36,7 @@ internal static class PayloadFooter
                 writer.Write(magic);
                 writer.Write((long)1);
                 writer.Write(new byte[32]);
-                if (legacy)
+                if (signed)
                 {
                     writer.Write(new byte[alignment]);
                     uint start = (uint)image.Position;
