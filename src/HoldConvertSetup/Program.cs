@@ -230,15 +230,15 @@ internal static class Program
         var payloadLength = BitConverter.ToInt64(metadata, 16);
         // The payload sits immediately before the footer, so its start is the footer start minus
         // its length; e.g. end 5,000,000 and length 4,800,000 give start 200,000.
-        var outerStart = end - payloadLength;
-        if (outerStart < 0 || payloadLength <= 0) throw new IOException("Ukuran payload tidak valid.");
+        var payloadStart = end - payloadLength;
+        if (payloadStart < 0 || payloadLength <= 0) throw new IOException("Ukuran payload tidak valid.");
         progress((0, "Memeriksa integritas paket…"));
-        using var outer = new SliceStream(executable, outerStart, payloadLength);
+        using var payload = new SliceStream(executable, payloadStart, payloadLength);
         // The hash covers every payload byte, so the stream ends at the slice end and must be
         // rewound before the zip reader can seek its central directory.
-        if (!SHA256.HashData(outer).SequenceEqual(metadata.AsSpan(24, 32))) throw new IOException("Checksum paket tidak cocok.");
-        outer.Position = 0;
-        using var archive = new ZipArchive(outer, ZipArchiveMode.Read, true);
+        if (!SHA256.HashData(payload).SequenceEqual(metadata.AsSpan(24, 32))) throw new IOException("Checksum paket tidak cocok.");
+        payload.Position = 0;
+        using var archive = new ZipArchive(payload, ZipArchiveMode.Read, true);
         Directory.CreateDirectory(root);
         var total = archive.Entries.Sum(e => e.Length);
         var done = 0L;
