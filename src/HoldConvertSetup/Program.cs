@@ -58,7 +58,7 @@ internal static class PayloadFooter
         catch (IOException) { }
     }
 
-    public static (byte[] Header, long Offset) Read(Stream stream, byte[] magic)
+    public static (byte[] Footer, long Offset) Read(Stream stream, byte[] magic)
     {
         long length = stream.Length;
         // 56 is the footer size. Anything shorter cannot hold one.
